@@ -135,6 +135,10 @@ namespace CANL2dotNET
 					if (retCode != 0)
 					{
 						//clean up and return error
+						if (m_Thread != null)
+							m_Thread.Dispose();
+						ChanHandle.M_INT();
+						mString.M_STRING();
 						return(retCode);
 					}
 				}
@@ -464,9 +468,13 @@ namespace CANL2dotNET
 			    retCode = -702;
 			}
 
-			// On failure the snapshots are not copied back.
+			// On failure the snapshots are not copied back; the buffers are still freed.
 			if (retCode != 0)
+			{
+				for (i=0; i < Temp_pu32NumOfChannels; ++i)
+					Marshal.FreeCoTaskMem(ip1[i]);
 				return(retCode);
+			}
 
 			// Zero channels requested means no buffers and nothing to copy.
 			for (i=0; i < Temp_pu32NumOfChannels; ++i)
@@ -487,6 +495,7 @@ namespace CANL2dotNET
 			Marshal.StructureToPtr(pFeature,ip1,false);
 
 			retCode = CANL2.CANL2_set_red_led_feature(m_channelHandle, ip1);
+			Marshal.FreeCoTaskMem(ip1);
 
 			return(retCode);
 		}
@@ -499,6 +508,7 @@ namespace CANL2dotNET
 			Marshal.StructureToPtr(pFeature,ip1,false);
 
 			retCode = CANL2.CANL2_set_green_led_feature(m_channelHandle, ip1);
+			Marshal.FreeCoTaskMem(ip1);
 
 			return(retCode);
 		}
