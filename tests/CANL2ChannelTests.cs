@@ -6,7 +6,7 @@ using Xunit;
 namespace CANL2dotNET.Tests
 {
 	/// <summary>
-	/// The jobs of the library on the stand-in driver, whose one state for the process keeps these
+	/// What the library does, on the stand-in driver, whose one state for the process keeps these
 	/// tests in one class, run one at a time.
 	/// </summary>
 	public class CANL2ChannelTests
